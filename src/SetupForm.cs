@@ -339,8 +339,10 @@ internal class SetupForm : Form
             {
                 if (!AllMarkers(c)) continue;
                 // Normalises to a full path without a trailing backslash, so the case-insensitive
-                // duplicate check treats "C:\\G\\" and "c:\\g" as the same folder.
-                var full = Path.GetFullPath(c).TrimEnd('\\');
+                // duplicate check treats "C:\\G\\" and "c:\\g" as the same folder. A drive root
+                // keeps its backslash, since "C:" alone means the current folder on that drive.
+                var full = Path.GetFullPath(c);
+                if (full != Path.GetPathRoot(full)) full = full.TrimEnd('\\');
                 // A folder Engine recognises as a known variant that is not yet translated is the
                 // preferred answer, so it returns at once without the slower drive scan.
                 if (eng.VariantOf(full) != null && !eng.IsInstalled(full)) return full;
@@ -378,7 +380,8 @@ internal class SetupForm : Form
                 // game folder are not collected.
                 if (AllMarkers(it.Key))
                 {
-                    var full = Path.GetFullPath(it.Key).TrimEnd('\\');
+                    var full = Path.GetFullPath(it.Key);
+                    if (full != Path.GetPathRoot(full)) full = full.TrimEnd('\\');
                     if (!proven.Contains(full, StringComparer.OrdinalIgnoreCase)) proven.Add(full);
                     continue;
                 }
