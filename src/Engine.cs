@@ -662,24 +662,23 @@ class Engine {
         }
         if (d.Length < 80 || Encoding.ASCII.GetString(d, 0, 4) != "ABD1") { Log("صيغة الرقعة غير صالحة.", true); return false; }
         ulong osz = BitConverter.ToUInt64(d, 8), nsz = BitConverter.ToUInt64(d, 16);
-        uint nfiles = BitConverter.ToUInt32(d, 24);
+        uint nrec = BitConverter.ToUInt32(d, 24);
         byte[] sha = new byte[32]; Buffer.BlockCopy(d, 28, sha, 0, 32);
-        uint croff = BitConverter.ToUInt32(d, 60);
+        uint outCrc = BitConverter.ToUInt32(d, 60);
         ulong clen = BitConverter.ToUInt64(d, 64), crc = BitConverter.ToUInt64(d, 72);
         if (!File.Exists(target)) { Log("ملف اللعبة غير موجود: " + Path.GetFileName(target), true); return false; }
-        long pinSize = raw >= 0 ? raw : (long)osz;     // a given raw size overrides the original size recorded in the patch
-        if (new FileInfo(target).Length != pinSize) {
+        long wantSize = raw >= 0 ? raw : (long)osz;     // a given raw size overrides the original size recorded in the patch
+        if (new FileInfo(target).Length != wantSize) {
             if (new FileInfo(target).Length == (long)nsz) { Log("• الترجمة مثبتة مسبقاً.", false); return true; }   // already has the patched size
             Log("حجم " + Path.GetFileName(target) + " مختلف عن المتوقع: نسخة اللعبة غير مطابقة. أزل أي تعريب قديم أو تحقق من سلامة ملفات اللعبة من ستيم، ثم أعد المحاولة.", true);
             return false;
         }
-        byte[] cur = File.ReadAllBytes(target);
-        byte[] orig = cur;                       // source the copy records refer to
+        byte[] orig = File.ReadAllBytes(target);   // source the copy records refer to
         using (SHA256 h = SHA256.Create())
-            if (!h.ComputeHash(cur).SequenceEqual(sha)) { Log("ملف اللعبة لا يطابق النسخة المتوقعة (SHA-256).", true); return false; }
+            if (!h.ComputeHash(orig).SequenceEqual(sha)) { Log("ملف اللعبة لا يطابق النسخة المتوقعة (SHA-256).", true); return false; }
         // Each record is 17 bytes: a type byte and two 8-byte numbers. With 3 records, for
         // example, the packed block starts at byte 131.
-        int recOff = 80, packOff = 80 + (int)nfiles * 17;
+        int recOff = 80, packOff = recOff + (int)nrec * 17;
         // The CRC covers the whole packed block, including the two bytes that decompression skips.
         if (Crc(d, packOff, (int)clen) != crc) { Log("بيانات الرقعة تالفة.", true); return false; }
         byte[] changed;
@@ -697,17 +696,17 @@ class Engine {
         // Type 1 copies cnt bytes of the original starting at the record's offset. Any other type
         // takes the next cnt bytes of the decompressed data in order. For example,
         // (1,0,100),(0,-,20),(1,120,50) yields orig[0..100), changed[0..20) and orig[120..170).
-        for (int i = 0; i < (int)nfiles; i++) {
+        for (int i = 0; i < (int)nrec; i++) {
             byte type = d[recOff + i * 17];
-            ulong dstOff = BitConverter.ToUInt64(d, recOff + i * 17 + 1);
+            ulong srcOff = BitConverter.ToUInt64(d, recOff + i * 17 + 1);
             ulong cnt = BitConverter.ToUInt64(d, recOff + i * 17 + 9);
-            if (type == 1) outb.Write(orig, (int)dstOff, (int)cnt);
+            if (type == 1) outb.Write(orig, (int)srcOff, (int)cnt);
             else { outb.Write(changed, co, (int)cnt); co += (int)cnt; }
         }
         byte[] result = outb.ToArray();
         // The target is written only when the size and CRC-32 of the rebuilt output match the
         // header, so a bad patch leaves the game file untouched.
-        if (result.Length != (long)nsz || Crc(result, 0, result.Length) != croff) { Log("فشل التحقق من الرقعة؛ لم يُكتب شيء.", true); return false; }
+        if (result.Length != (long)nsz || Crc(result, 0, result.Length) != outCrc) { Log("فشل التحقق من الرقعة؛ لم يُكتب شيء.", true); return false; }
         File.WriteAllBytes(target, result);
         Log("طُبّقت الرقعة: " + Path.GetFileName(target), false);
         return true;
