@@ -240,10 +240,10 @@ internal class SetupForm : Form
         // B. Epic games are tracked by their manifest.
         try
         {
-            var obj = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            var manifests = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                    "Epic\\EpicGamesLauncher\\Data\\Manifests");
-            if (Directory.Exists(obj))
-                foreach (var f in Directory.GetFiles(obj, "*.item"))
+            if (Directory.Exists(manifests))
+                foreach (var f in Directory.GetFiles(manifests, "*.item"))
                     try
                     {
                         var m = Regex.Match(File.ReadAllText(f), "\"InstallLocation\"\\s*:\\s*\"([^\"]+)\"");
@@ -267,7 +267,7 @@ internal class SetupForm : Form
             }
             catch { }
         // D. Any installed app whose name mentions the game (64 and 32 bit registry views).
-        var albs = new[] { cfg.Folder, cfg.Folder.Replace(" ", "") }
+        var names = new[] { cfg.Folder, cfg.Folder.Replace(" ", "") }
                              .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         // Reads both hives in both registry views, because a 32-bit install on a 64-bit system is
         // listed only under the 32-bit view.
@@ -287,7 +287,7 @@ internal class SetupForm : Form
                                     // Keeps an entry only when its DisplayName contains one of the
                                     // name variants, ignoring case. Quotes around InstallLocation
                                     // are trimmed.
-                                    if (dn != null && iloc != null && albs.Any(a => dn.IndexOf(a, StringComparison.OrdinalIgnoreCase) >= 0))
+                                    if (dn != null && iloc != null && names.Any(a => dn.IndexOf(a, StringComparison.OrdinalIgnoreCase) >= 0))
                                         cand.Add(iloc.Trim('"'));
                                 }
                             }
@@ -315,7 +315,7 @@ internal class SetupForm : Form
                     {
                         // The file-name filter runs before the COM call, so only shortcuts named
                         // after the game are resolved.
-                        if (!albs.Any(x => Path.GetFileNameWithoutExtension(lnk).IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0))
+                        if (!names.Any(x => Path.GetFileNameWithoutExtension(lnk).IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0))
                             continue;
                         var sc = shellT.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
                         var tgt = sc.GetType().InvokeMember("TargetPath", BindingFlags.GetProperty, null, sc, null) as string;
@@ -367,15 +367,15 @@ internal class SetupForm : Form
         var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { "Windows", "$Recycle.Bin", "System Volume Information", "ProgramData", "AppData",
               "Recovery", "$WinREAgent", "node_modules", ".git" };
-        foreach (var ruRaw in userRoots)
+        foreach (var userRoot in userRoots)
         {
             // Breadth-first queue of (folder, depth) pairs, so shallow folders are tested before
             // deeper ones.
-            var st = new Queue<KeyValuePair<string, int>>();
-            st.Enqueue(new KeyValuePair<string, int>(ruRaw, 0));
-            while (st.Count > 0)
+            var queue = new Queue<KeyValuePair<string, int>>();
+            queue.Enqueue(new KeyValuePair<string, int>(userRoot, 0));
+            while (queue.Count > 0)
             {
-                var it = st.Dequeue();
+                var it = queue.Dequeue();
                 // A matching folder is recorded and not descended into, so nested copies inside a
                 // game folder are not collected.
                 if (AllMarkers(it.Key))
@@ -393,7 +393,7 @@ internal class SetupForm : Form
                 // the scan.
                 try { sub = Directory.GetDirectories(it.Key); } catch { continue; }
                 foreach (var s in sub)
-                    if (!skip.Contains(Path.GetFileName(s))) st.Enqueue(new KeyValuePair<string, int>(s, it.Value + 1));
+                    if (!skip.Contains(Path.GetFileName(s))) queue.Enqueue(new KeyValuePair<string, int>(s, it.Value + 1));
             }
         }
         // Ranks the proven folders: a known untranslated variant first, then any known variant,
