@@ -185,23 +185,23 @@ class Engine {
         // (Encoding.Unicode), so the key is searched as UTF-16 bytes, and each digit is followed
         // by a zero byte.
         string ft = File.ReadAllText(dst, Encoding.UTF8);
-        Match m0 = Regex.Match(ft, @"""m_ExtraDataString""\s*:\s*""([^""]*)""");
-        if (!m0.Success) { Log("تعذّر تجهيز " + Path.GetFileName(dst) + " (صيغة غير متوقعة).", true); return false; }
-        byte[] b0 = Convert.FromBase64String(m0.Groups[1].Value);
+        Match m = Regex.Match(ft, @"""m_ExtraDataString""\s*:\s*""([^""]*)""");
+        if (!m.Success) { Log("تعذّر تجهيز " + Path.GetFileName(dst) + " (صيغة غير متوقعة).", true); return false; }
+        byte[] extra = Convert.FromBase64String(m.Groups[1].Value);
         byte[] key = Encoding.Unicode.GetBytes("\"m_Crc\":");
-        int z = 0;
+        int changed = 0;
         // The bound leaves at least one byte after a match, so the digit loop has something to
         // read.
-        for (int i = 0; i + key.Length < b0.Length; i++) {
-            bool hit = true; for (int k = 0; k < key.Length; k++) if (b0[i + k] != key[k]) { hit = false; break; }
+        for (int i = 0; i + key.Length < extra.Length; i++) {
+            bool hit = true; for (int k = 0; k < key.Length; k++) if (extra[i + k] != key[k]) { hit = false; break; }
             if (!hit) continue;
             int j = i + key.Length; bool first = true;
             // Example: the UTF-16 digits "4821" become "0" followed by three spaces. The byte
-            // count never changes, and z counts only bytes that actually changed, so a value that
-            // is already blanked leaves z at 0.
-            while (j + 1 < b0.Length && b0[j] >= '0' && b0[j] <= '9' && b0[j + 1] == 0) {
+            // count never changes, and changed counts only bytes that actually differ, so a value
+            // that is already blanked leaves it at 0.
+            while (j + 1 < extra.Length && extra[j] >= '0' && extra[j] <= '9' && extra[j + 1] == 0) {
                 byte want = first ? (byte)'0' : (byte)' ';     // first digit becomes "0", the remaining ones are blanked
-                if (b0[j] != want) { b0[j] = want; z++; }
+                if (extra[j] != want) { extra[j] = want; changed++; }
                 first = false; j += 2;
             }
             // After the loop's i++, scanning resumes right after the last digit that was
@@ -209,13 +209,13 @@ class Engine {
             i = j - 1;
         }
         // Nothing changed, so no backup is made and the file is not written.
-        if (z == 0) { Log("• ملف الفهرس مجهّز مسبقاً.", false); return true; }
+        if (changed == 0) { Log("• ملف الفهرس مجهّز مسبقاً.", false); return true; }
         string bak = dst + ".arabic_orig";
         // The backup is made only once, so repeated installs keep the first, untouched copy.
         if (!File.Exists(bak)) File.Copy(dst, bak);
         // Splices the new base64 in place of the captured value and keeps the rest of the text as
         // it was, then writes UTF-8 without a BOM.
-        File.WriteAllText(dst, ft.Substring(0, m0.Groups[1].Index) + Convert.ToBase64String(b0) + ft.Substring(m0.Groups[1].Index + m0.Groups[1].Length), new UTF8Encoding(false));
+        File.WriteAllText(dst, ft.Substring(0, m.Groups[1].Index) + Convert.ToBase64String(extra) + ft.Substring(m.Groups[1].Index + m.Groups[1].Length), new UTF8Encoding(false));
         Log("تم تجهيز: " + Path.GetFileName(dst), false);
         return true;
     }
